@@ -1,0 +1,25 @@
+namespace WEB2APIBookingComReceive {
+    partial class WEB2APIBookingComReceive {
+        /// <summary> 
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+        private void InitializeComponent() {
+            this.ServiceName = "API";
+        }
+        #endregion
+    }
+}
