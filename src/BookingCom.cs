@@ -19,9 +19,9 @@ namespace WEB2APIBookingComReceive
 {
     public class BookingCom
     {
-        private static string mURL = "https://secure-supply-xml.booking.com/hotels/xml/reservations";
-        private static string mOTAURL = "https://secure-supply-xml.booking.com/hotels/ota/OTA_HotelResNotif";
-        private static string mOTAModifyCancelURL = "https://secure-supply-xml.booking.com/hotels/ota/OTA_HotelResModifyNotif";
+        private static string mURL = Properties.Settings.Default.BookingComURL + "/hotels/xml/reservations";
+        private static string mOTAURL = Properties.Settings.Default.BookingComURL + "/hotels/ota/OTA_HotelResNotif";
+        private static string mOTAModifyCancelURL = Properties.Settings.Default.BookingComURL + "/hotels/ota/OTA_HotelResModifyNotif";
 
         /// <summary>
         /// Builds the auth string for Booking.com
@@ -95,7 +95,7 @@ namespace WEB2APIBookingComReceive
                     // the method and replaces these settings.
                     if (String.IsNullOrEmpty(data))
                     {
-                        SSLValidator.OverrideValidation();
+                        OverrideValidation();
                         request.KeepAlive = false;
                         request.ProtocolVersion = HttpVersion.Version10;
                         request.Method = "GET";
@@ -996,11 +996,10 @@ namespace WEB2APIBookingComReceive
                                                         {
                                                             if (!String.IsNullOrEmpty(holdervalue))
                                                             {
-                                                                // For South Africa the remark line is built from
-                                                                // getProvinceName of the country name rather than of
-                                                                // the state code, and the country name is then
-                                                                // appended on its own line.
-                                                                pRes.Remarks += Environment.NewLine + (holdervalue != "South Africa" ? holdervalue : getProvinceName(holdervalue));
+                                                                // The province line comes from the state code, named
+                                                                // through getProvinceName for South Africa, and the
+                                                                // country name is then appended on its own line.
+                                                                pRes.Remarks += Environment.NewLine + (holdervalue != "South Africa" ? state : getProvinceName(state));
                                                                 pRes.Remarks += Environment.NewLine + holdervalue;
                                                             }
                                                             else
@@ -1264,7 +1263,7 @@ namespace WEB2APIBookingComReceive
 
                                                     addUp.nights = 1;
 
-                                                    string chargeFrequency = getSingleNode(nodeList[taxCount], "Tax/@ChargeFrequency");
+                                                    string chargeFrequency = getSingleNode(nodeList[taxCount], "@ChargeFrequency");
                                                     if (chargeFrequency != null)
                                                     {
                                                         switch (chargeFrequency)
@@ -1364,7 +1363,7 @@ namespace WEB2APIBookingComReceive
         {
             // The legacy summary call has no body beyond the credentials, which doWebRequest wraps
             // in a request element.
-            string xml = doWebRequest(pVenue, string.Empty, false, pHotelCode, "https://secure-supply-xml.booking.com/hotels/xml/reservationssummary");
+            string xml = doWebRequest(pVenue, string.Empty, false, pHotelCode, Properties.Settings.Default.BookingComURL + "/hotels/xml/reservationssummary");
 
             if (String.IsNullOrEmpty(xml))
                 return false;
@@ -1381,7 +1380,7 @@ namespace WEB2APIBookingComReceive
             SdlDB.WriteLog(xml, pVenue.VenueID, SdlDB.LogType.APIReceive);
 
             // An empty reservations list returns true without parsing anything.
-            if (xml.Contains("<reservations>/n</reservations>"))
+            if (xml.Contains("<reservations>\n</reservations>"))
                 return true;
 
             List<string> pNodeList = new List<string>();
@@ -1455,8 +1454,8 @@ namespace WEB2APIBookingComReceive
                         XmlNode roomNode = getNode(pNodeList[i], "room");
                         if (roomNode != null)
                         {
-                            string arrive = getSingleNode(roomNode, "room/arrival_date");
-                            string depart = getSingleNode(roomNode, "room/departure_date");
+                            string arrive = getSingleNode(roomNode.OuterXml, "arrival_date", ReturnType.InnerText, false);
+                            string depart = getSingleNode(roomNode.OuterXml, "departure_date", ReturnType.InnerText, false);
 
                             // Only the first 10 characters (yyyy-MM-dd) are parsed, so any time or
                             // zone suffix is ignored. Anything shorter becomes MinValue.

@@ -16,5 +16,16 @@ namespace WEB2APIBookingComReceive.Properties
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://secure-supply-xml.booking.com")]
+        public string BookingComURL
+        {
+            get
+            {
+                return ((string)(this["BookingComURL"]));
+            }
+        }
     }
 }
