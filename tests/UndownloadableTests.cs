@@ -1,0 +1,20 @@
+using Xunit;
+
+namespace WEB2APIBookingComReceive.Tests {
+    public class UndownloadableTests : Channel {
+        [Fact]
+        public void A_booking_with_an_unknown_room_code_is_recorded_and_mailed_once() {
+            Drop("bad.xml", Booking("5001", Stay("1", "999")));
+
+            WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
+            WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
+
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM SdUndownloadables WHERE WebResNumber = '5001' AND RoomCode = '999'"));
+            var mail = Assert.Single(Mails());
+            Assert.Contains("Web Ref # : 5001", mail);
+            Assert.Contains("Room code does not match any in the Lordalia System - 999", mail);
+            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SdReservations"));
+            Assert.True(Pending("bad.xml"));
+        }
+    }
+}
