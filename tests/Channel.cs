@@ -56,11 +56,18 @@ namespace WEB2APIBookingComReceive.Tests {
             mSmtp.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             mSmtp.Start();
             mSmtp.BeginAcceptTcpClient(receive, null);
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => mSmtp.Stop();
         }
 
         /// <summary>Takes one SMTP session's mail, answering every command but DATA and QUIT with 250.</summary>
         private static void receive(IAsyncResult pResult) {
-            using (TcpClient client = mSmtp.EndAcceptTcpClient(pResult))
+            TcpClient accepted;
+            try {
+                accepted = mSmtp.EndAcceptTcpClient(pResult);
+            } catch (ObjectDisposedException) {
+                return;
+            }
+            using (TcpClient client = accepted)
             using (StreamReader reader = new StreamReader(client.GetStream()))
             using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" }) {
                 mSmtp.BeginAcceptTcpClient(receive, null);

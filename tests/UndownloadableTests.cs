@@ -16,5 +16,18 @@ namespace WEB2APIBookingComReceive.Tests {
             Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SdReservations"));
             Assert.True(Pending("bad.xml"));
         }
+
+        [Theory]
+        [InlineData("999", Guest, "Room code does not match any in the Lordalia System - 999")]
+        [InlineData("", Guest, "No room code specified.")]
+        [InlineData("123456701", "", "Guest LastName not specified.")]
+        public void A_booking_that_checkResInfo_rejects_is_recorded_and_mailed_with_the_reason(string pRoomCode, string pProfiles, string pReason) {
+            Drop("bad.xml", Booking("5002", Stay("1", pRoomCode), "", pProfiles));
+
+            Assert.Empty(Parse());
+
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM SdUndownloadables WHERE WebResNumber = '5002' AND VenueID = 101 AND HotelCode = '1234567'"));
+            Assert.Contains("The reason for this was :\r\n" + pReason + "\r\n", Assert.Single(Mails()));
+        }
     }
 }

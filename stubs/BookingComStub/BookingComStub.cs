@@ -31,13 +31,18 @@ namespace BookingComStub {
 
         public void Start() {
             mListener.Start();
-            new Thread(() => {
-                while (mListener.IsListening) {
-                    try {
-                        handle(mListener.GetContext());
-                    } catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is InvalidOperationException) { }
-                }
-            }) { IsBackground = true }.Start();
+            mListener.BeginGetContext(serve, null);
+        }
+
+        private void serve(IAsyncResult pResult) {
+            HttpListenerContext context;
+            try {
+                context = mListener.EndGetContext(pResult);
+                mListener.BeginGetContext(serve, null);
+            } catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is InvalidOperationException) {
+                return;
+            }
+            handle(context);
         }
 
         public void Dispose() {
@@ -82,8 +87,8 @@ namespace BookingComStub {
                     status = 404;
                     answer = "<fault>Not found</fault>";
                 }
-            } catch (XmlException ex) {
-                status = 400;
+            } catch (Exception ex) {
+                status = 500;
                 answer = "<fault>" + System.Security.SecurityElement.Escape(ex.Message) + "</fault>";
             }
             byte[] bytes = Encoding.UTF8.GetBytes(answer);
