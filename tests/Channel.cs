@@ -17,7 +17,7 @@ namespace WEB2APIBookingComReceive.Tests {
         private readonly BookingComStub.BookingComStub mStub;
 
         protected Channel() {
-            Exec(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "demo.sql")));
+            SdlDB.Execute(Example("demo.sql"));
             Directory.CreateDirectory(Folder);
             lock (mMails)
                 mMails.Clear();
@@ -28,10 +28,6 @@ namespace WEB2APIBookingComReceive.Tests {
         public override void Dispose() {
             mStub.Dispose();
             Directory.Delete(Folder, true);
-        }
-
-        protected static string Example(string pName) {
-            return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", pName));
         }
 
         protected void Drop(string pName, string pXml) {

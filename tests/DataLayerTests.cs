@@ -7,7 +7,7 @@ using Xunit;
 namespace WEB2APIBookingComReceive.Tests {
     public class DataLayerTests : Database {
         public DataLayerTests() {
-            Exec(System.IO.File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "demo.sql")));
+            SdlDB.Execute(Example("demo.sql"));
         }
 
         private static SdlReservation Room(string pRef, int pProductTypeID, string pArrival, int pNights) {
@@ -25,7 +25,7 @@ namespace WEB2APIBookingComReceive.Tests {
             Assert.Equal(new[] { 1001, 1002 }, new[] { first.ProductID, second.ProductID });
 
             Assert.False(full.save());
-            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM SdReservations"));
+            Assert.Equal(2L, SdlDB.Scalar("SELECT COUNT(*) FROM SdReservations"));
 
             SdlReservation backToBack = Room("D", 11, "2030-01-13", 2);
             Assert.True(backToBack.save());
@@ -45,8 +45,8 @@ namespace WEB2APIBookingComReceive.Tests {
             noContact.Contacts = new SdlContact[0];
             Assert.False(noVenue.save());
             Assert.False(noContact.save());
-            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SdReservations"));
-            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SdContacts"));
+            Assert.Equal(0L, SdlDB.Scalar("SELECT COUNT(*) FROM SdReservations"));
+            Assert.Equal(0L, SdlDB.Scalar("SELECT COUNT(*) FROM SdContacts"));
         }
 
         [Fact]
@@ -59,7 +59,7 @@ namespace WEB2APIBookingComReceive.Tests {
             second.IsActive = false;
             second.Contacts[0].LastName = "Leigh";
             Assert.True(second.save());
-            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM SdReservations"));
+            Assert.Equal(2L, SdlDB.Scalar("SELECT COUNT(*) FROM SdReservations"));
 
             List<SdlReservation> all = SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "A");
             Assert.Equal(new[] { true, false }, all.Select(r => r.IsActive));
@@ -78,19 +78,19 @@ namespace WEB2APIBookingComReceive.Tests {
             res.AddOns.Add(new SdlReservation.AddOn { name = "Per person per night", price_per_unit = 5, nights = 2, persons = 2, price_mode = 4 });
             res.AddOns.Add(new SdlReservation.AddOn { name = "Per night", price_per_unit = 7, nights = 2, persons = 2, price_mode = 3 });
             SdlTransaction.ChargeIntegrators(res, null, false);
-            Assert.Equal(100m + 80m + 10m + 20m + 14m, Convert.ToDecimal(Scalar("SELECT SUM(Amount) FROM SdTransactions")));
+            Assert.Equal(100m + 80m + 10m + 20m + 14m, Convert.ToDecimal(SdlDB.Scalar("SELECT SUM(Amount) FROM SdTransactions")));
 
             Assert.True(SdlTransaction.CancelAllTransactions(res.Row_ReservationID, "Gone", 9, false, false, true));
             Assert.True(SdlTransaction.CancelAllTransactions(res.Row_ReservationID, "Gone", 9, false, false, true));
-            Assert.Equal(0m, Convert.ToDecimal(Scalar("SELECT SUM(Amount) FROM SdTransactions")));
-            Assert.Equal(5L, Scalar("SELECT COUNT(*) FROM SdTransactions WHERE ReversesID IS NOT NULL AND Reason = 'Gone' AND UserID = 9"));
-            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SdTransactions WHERE ReversesID IS NULL AND ReversedByID IS NULL"));
+            Assert.Equal(0m, Convert.ToDecimal(SdlDB.Scalar("SELECT SUM(Amount) FROM SdTransactions")));
+            Assert.Equal(5L, SdlDB.Scalar("SELECT COUNT(*) FROM SdTransactions WHERE ReversesID IS NOT NULL AND Reason = 'Gone' AND UserID = 9"));
+            Assert.Equal(0L, SdlDB.Scalar("SELECT COUNT(*) FROM SdTransactions WHERE ReversesID IS NULL AND ReversedByID IS NULL"));
         }
 
         [Fact]
         public void Venues_are_loaded_with_the_where_clause_of_the_feed() {
-            Exec("INSERT INTO SdVenues (VenueID, Name, BookingComUserName, BookingComPassword) VALUES (102, 'No room types', 'u', 'p'), (103, 'No password', 'u', NULL)");
-            Exec("INSERT INTO SdRoomTypes (VenueID, BookingComHotelCode) VALUES (103, '99')");
+            SdlDB.Execute("INSERT INTO SdVenues (VenueID, Name, BookingComUserName, BookingComPassword) VALUES (102, 'No room types', 'u', 'p'), (103, 'No password', 'u', NULL)");
+            SdlDB.Execute("INSERT INTO SdRoomTypes (VenueID, BookingComHotelCode) VALUES (103, '99')");
 
             List<SdlVenues.APIVenue> venues = SdlVenues.loadAPIVenues("WHERE VenueID IN (SELECT VenueID FROM SdRoomTypes (NOLOCK) WHERE BookingComHotelCode IS NOT NULL AND BookingComHotelCode <> '?') AND BookingComUserName IS NOT NULL AND BookingComPassword IS NOT NULL");
 

@@ -20,7 +20,7 @@ namespace WEB2APIBookingComReceive.Tests {
         }
 
         private static decimal Charged(SdlReservation pRoom) {
-            return Convert.ToDecimal(Scalar("SELECT TOTAL(Amount) FROM SdTransactions WHERE Row_ReservationID = " + pRoom.Row_ReservationID));
+            return Convert.ToDecimal(SdlDB.Scalar("SELECT TOTAL(Amount) FROM SdTransactions WHERE Row_ReservationID = " + pRoom.Row_ReservationID));
         }
 
         [Fact]
@@ -32,14 +32,14 @@ namespace WEB2APIBookingComReceive.Tests {
             Assert.Equal(new object[] { "1", 1001, "modified", (int)SdlReservation.Status.PrePaid, kept.Row_ReservationID, new DateTime(2030, 3, 13), true },
                 new object[] { kept.RoomReservationID, kept.ProductID, kept.ReservationStatus, kept.ReservationStatusID, kept.ReservationID, kept.DateDeparture, kept.IsActive });
             Assert.Equal(900m + 1000m + 1000m + 3 * 300m, Charged(kept));
-            Assert.Equal(5L, Scalar("SELECT COUNT(*) FROM SdTransactions WHERE ReversesID IS NOT NULL AND Row_ReservationID = " + kept.Row_ReservationID));
+            Assert.Equal(5L, SdlDB.Scalar("SELECT COUNT(*) FROM SdTransactions WHERE ReversesID IS NOT NULL AND Row_ReservationID = " + kept.Row_ReservationID));
 
             Assert.Equal(new object[] { "2", false, true, "Booking.Com", "Cancelled From Booking.Com", DateTime.Today, 0m },
                 new object[] { dropped.RoomReservationID, dropped.IsActive, dropped.CRS_MustBeCanceled, dropped.CancelUser, dropped.CancelReason, dropped.CancelAmendedDate.Date, Charged(dropped) });
 
             Assert.Equal(new object[] { "3", 1002, kept.Row_ReservationID, "Smith", "Peter" },
                 new object[] { added.RoomReservationID, added.ProductID, added.CRS_GroupID, added.GroupName, added.Contacts.Last().FirstName });
-            Assert.Equal(1L, Scalar("SELECT IsMasterRoom FROM SdReservations WHERE Row_ReservationID = " + kept.Row_ReservationID));
+            Assert.Equal(1L, SdlDB.Scalar("SELECT IsMasterRoom FROM SdReservations WHERE Row_ReservationID = " + kept.Row_ReservationID));
         }
 
         [Fact]
@@ -47,13 +47,13 @@ namespace WEB2APIBookingComReceive.Tests {
             List<SdlReservation> rooms = Rooms("cancel-booking.xml");
 
             Assert.All(rooms, r => Assert.Equal(new object[] { false, true, "Booking.Com", "cancelled", 0m }, new object[] { r.IsActive, r.CRS_MustBeCanceled, r.CancelUser, r.ReservationStatus, Charged(r) }));
-            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM SdActivityLog WHERE Description = 'Booking was cancelled on Booking.com' AND ActiveUserID = 50 AND VenueID = 101"));
-            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM SdNotes WHERE UserID = 50 AND CreatedByUserID = 50 AND ContactID > 0 AND ReservationID IN (SELECT ReservationID FROM SdReservations)"));
+            Assert.Equal(2L, SdlDB.Scalar("SELECT COUNT(*) FROM SdActivityLog WHERE Description = 'Booking was cancelled on Booking.com' AND ActiveUserID = 50 AND VenueID = 101"));
+            Assert.Equal(2L, SdlDB.Scalar("SELECT COUNT(*) FROM SdNotes WHERE UserID = 50 AND CreatedByUserID = 50 AND ContactID > 0 AND ReservationID IN (SELECT ReservationID FROM SdReservations)"));
         }
 
         [Fact]
         public void A_venue_that_saves_cancellations_as_no_shows_keeps_the_rooms_and_charges() {
-            Exec("UPDATE SdVenues SET SaveCancelAsNoShow = 1");
+            SdlDB.Execute("UPDATE SdVenues SET SaveCancelAsNoShow = 1");
             List<SdlReservation> rooms = Rooms("cancel-booking.xml");
 
             Assert.All(rooms, r => Assert.Equal(new object[] { true, true, true }, new object[] { r.IsActive, r.NoShow, Charged(r) > 0 }));
@@ -62,21 +62,21 @@ namespace WEB2APIBookingComReceive.Tests {
 
         [Fact]
         public void A_booking_whose_stay_has_begun_only_gets_the_remark() {
-            Exec("UPDATE SdReservations SET DateArrival = @today", "@today", DateTime.Today);
+            SdlDB.Execute("UPDATE SdReservations SET DateArrival = @today", "@today", DateTime.Today);
             List<SdlReservation> rooms = Rooms("cancel-booking.xml");
 
             Assert.All(rooms, r => Assert.Equal(new object[] { true, false, true }, new object[] { r.IsActive, r.NoShow, r.Remarks.EndsWith("Cancelled From Booking.Com") }));
-            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM SdTransactions WHERE Description = 'Accommodation' AND ReversedByID IS NULL AND Row_ReservationID = " + rooms[0].Row_ReservationID));
+            Assert.Equal(2L, SdlDB.Scalar("SELECT COUNT(*) FROM SdTransactions WHERE Description = 'Accommodation' AND ReversedByID IS NULL AND Row_ReservationID = " + rooms[0].Row_ReservationID));
         }
 
         [Fact]
         public void A_venue_without_an_interface_user_cancels_without_a_log_or_a_note() {
-            Exec("DELETE FROM SdUsers WHERE VenueID = 101");
+            SdlDB.Execute("DELETE FROM SdUsers WHERE VenueID = 101");
             List<SdlReservation> rooms = Rooms("cancel-booking.xml");
 
             Assert.All(rooms, r => Assert.False(r.IsActive));
-            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SdActivityLog"));
-            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SdNotes"));
+            Assert.Equal(0L, SdlDB.Scalar("SELECT COUNT(*) FROM SdActivityLog"));
+            Assert.Equal(0L, SdlDB.Scalar("SELECT COUNT(*) FROM SdNotes"));
         }
     }
 }

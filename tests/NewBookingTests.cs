@@ -17,10 +17,10 @@ namespace WEB2APIBookingComReceive.Tests {
             Assert.Equal("Jane", rooms[1].Contacts.Last().FirstName);
             Assert.Equal(-1, rooms[0].CRS_GroupID);
             Assert.Equal(rooms[0].Row_ReservationID, rooms[1].CRS_GroupID);
-            Assert.Equal(1L, Scalar("SELECT IsMasterRoom FROM SdReservations WHERE Row_ReservationID = " + rooms[0].Row_ReservationID));
+            Assert.Equal(1L, SdlDB.Scalar("SELECT IsMasterRoom FROM SdReservations WHERE Row_ReservationID = " + rooms[0].Row_ReservationID));
             // Nights less breakfast (2 x 150), breakfast, parking and the city tax for two adults.
-            Assert.Equal(2500m + 3600m + 2 * 100m + 2 * 60m, System.Convert.ToDecimal(Scalar("SELECT SUM(Amount) FROM SdTransactions")));
-            Assert.Equal(10L, Scalar("SELECT COUNT(*) FROM SdTransactions"));
+            Assert.Equal(2500m + 3600m + 2 * 100m + 2 * 60m, System.Convert.ToDecimal(SdlDB.Scalar("SELECT SUM(Amount) FROM SdTransactions")));
+            Assert.Equal(10L, SdlDB.Scalar("SELECT COUNT(*) FROM SdTransactions"));
             Assert.False(Pending("new-booking.xml"));
         }
     }

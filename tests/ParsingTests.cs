@@ -38,7 +38,7 @@ namespace WEB2APIBookingComReceive.Tests {
             Assert.Equal(15.5m, res.CommissionAmount);
             Assert.True(res.CommissionDeducted);
 
-            Exec("UPDATE SdVenueChannels SET SaveCommissions = 0");
+            SdlDB.Execute("UPDATE SdVenueChannels SET SaveCommissions = 0");
             res = ParseOne(Stay("1", "123456701", commission));
             Assert.Equal(0m, res.CommissionAmount);
             Assert.False(res.CommissionDeducted);
@@ -86,15 +86,15 @@ namespace WEB2APIBookingComReceive.Tests {
 
         [Fact]
         public void A_booking_that_fails_to_save_is_not_acknowledged_and_is_served_again() {
-            Exec("INSERT INTO SdReservations (VenueID, ChannelID, WebResNumber, ProductTypeID, ProductID, DateArrival, DateDeparture) VALUES (101, 1, 'other', 12, 1003, '2030-03-01 00:00:00', '2030-04-01 00:00:00')");
+            SdlDB.Execute("INSERT INTO SdReservations (VenueID, ChannelID, WebResNumber, ProductTypeID, ProductID, DateArrival, DateDeparture) VALUES (101, 1, 'other', 12, 1003, '2030-03-01 00:00:00', '2030-04-01 00:00:00')");
             Drop("new-booking.xml", Example("new-booking.xml"));
 
             WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
             WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
 
             Assert.True(Pending("new-booking.xml"));
-            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM SdLog WHERE Message LIKE '<OTA_HotelResNotifRQ%4105902353%'"));
-            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM SdReservations WHERE WebResNumber = '4105902353'"));
+            Assert.Equal(2L, SdlDB.Scalar("SELECT COUNT(*) FROM SdLog WHERE Message LIKE '<OTA_HotelResNotifRQ%4105902353%'"));
+            Assert.Equal(1L, SdlDB.Scalar("SELECT COUNT(*) FROM SdReservations WHERE WebResNumber = '4105902353'"));
         }
     }
 }

@@ -1,3 +1,4 @@
+using SPMS2CRS;
 using Xunit;
 
 namespace WEB2APIBookingComReceive.Tests {
@@ -9,11 +10,11 @@ namespace WEB2APIBookingComReceive.Tests {
             WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
             WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
 
-            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM SdUndownloadables WHERE WebResNumber = '5001' AND RoomCode = '999'"));
+            Assert.Equal(1L, SdlDB.Scalar("SELECT COUNT(*) FROM SdUndownloadables WHERE WebResNumber = '5001' AND RoomCode = '999'"));
             var mail = Assert.Single(Mails());
             Assert.Contains("Web Ref # : 5001", mail);
             Assert.Contains("Room code does not match any in the Lordalia System - 999", mail);
-            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SdReservations"));
+            Assert.Equal(0L, SdlDB.Scalar("SELECT COUNT(*) FROM SdReservations"));
             Assert.True(Pending("bad.xml"));
         }
 
@@ -26,7 +27,7 @@ namespace WEB2APIBookingComReceive.Tests {
 
             Assert.Empty(Parse());
 
-            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM SdUndownloadables WHERE WebResNumber = '5002' AND VenueID = 101 AND HotelCode = '1234567'"));
+            Assert.Equal(1L, SdlDB.Scalar("SELECT COUNT(*) FROM SdUndownloadables WHERE WebResNumber = '5002' AND VenueID = 101 AND HotelCode = '1234567'"));
             Assert.Contains("The reason for this was :\r\n" + pReason + "\r\n", Assert.Single(Mails()));
         }
     }
