@@ -42,7 +42,11 @@ namespace BookingComStub {
             } catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is InvalidOperationException) {
                 return;
             }
-            handle(context);
+            try {
+                handle(context);
+            } catch (Exception) {
+                context.Response.Abort();   // the caller went away while it was answered
+            }
         }
 
         public void Dispose() {
@@ -50,13 +54,13 @@ namespace BookingComStub {
         }
 
         private void handle(HttpListenerContext pContext) {
-            string body;
-            using (StreamReader reader = new StreamReader(pContext.Request.InputStream))
-                body = reader.ReadToEnd();
             string path = pContext.Request.Url.AbsolutePath;
             int status = 200;
             string answer;
             try {
+                string body;
+                using (StreamReader reader = new StreamReader(pContext.Request.InputStream))
+                    body = reader.ReadToEnd();
                 if (path == "/hotels/ota/OTA_HotelResNotif" || path == "/hotels/ota/OTA_HotelResModifyNotif") {
                     bool modify = path.EndsWith("ModifyNotif");
                     string element = modify ? "HotelResModify" : "HotelReservation";
