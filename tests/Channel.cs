@@ -88,10 +88,10 @@ namespace WEB2APIBookingComReceive.Tests {
         }
 
         /// <summary>What the new-bookings feed turns into reservations, without saving them.</summary>
-        protected static List<SdlReservation> Parse(string pType = "confirmation") {
+        protected static List<SdlReservation> Parse() {
             List<SdlReservation> reservations = null;
             List<SdlVenues.APIVenue> venues;
-            BookingCom.RetrieveOTAReservation(pType, ref reservations, out venues);
+            BookingCom.RetrieveOTAReservation("confirmation", ref reservations, out venues);
             return reservations;
         }
 

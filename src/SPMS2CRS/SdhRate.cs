@@ -36,6 +36,7 @@ namespace SPMS2CRS {
         public static void getExtraProductAmounts(RateValues[] pValues, ref SdlReservation pRes, ref rateInfo pRate) {
             if (pValues == null)
                 return;
+            int nights = (pRes.DateDeparture - pRes.DateArrival).Days;
             foreach (RateValues extra in pValues) {
                 bool perPerson = extra.PriceMode == 2 || extra.PriceMode == 4;
                 decimal amount = extra.Amount * (perPerson ? pRes.Adults : 1);
@@ -49,10 +50,10 @@ namespace SPMS2CRS {
                 if (!pRes.AddOns.Exists(a => a.name == extra.Name))
                     pRes.AddOns.Add(new SdlReservation.AddOn {
                         name = extra.Name,
-                        nights = (pRes.DateDeparture - pRes.DateArrival).Days,
+                        nights = nights,
                         persons = perPerson ? pRes.Adults : 1,
                         price_per_unit = extra.Amount,
-                        totalprice = amount * (pRes.DateDeparture - pRes.DateArrival).Days,
+                        totalprice = amount * nights,
                         price_mode = extra.PriceMode,
                         type = extra.Type
                     });
