@@ -84,7 +84,7 @@ namespace BookingComStub {
                         answer = "<fault>Authorization failed</fault>";
                     } else {
                         string hotel = request.SelectSingleNode("request/hotel_id")?.InnerText;
-                        answer = "<reservations>\n" + string.Concat(pending("reservation").Where(f => f.Xml.SelectSingleNode("reservation/hotel_id")?.InnerText == hotel)
+                        answer = "<reservations>\n" + string.Concat(pending("reservation").Where(f => f.Xml.DocumentElement == null || f.Xml.SelectSingleNode("reservation/hotel_id")?.InnerText == hotel)
                             .Select(f => f.Text + "\n")) + "</reservations>";
                     }
                 } else {
@@ -113,11 +113,18 @@ namespace BookingComStub {
         private List<Booking> pending(string pElement) {
             List<Booking> ret = new List<Booking>();
             foreach (string file in Directory.GetFiles(mFolder, "*.xml").OrderBy(f => f, StringComparer.Ordinal)) {
-                Booking booking = new Booking { File = file, Xml = new XmlDocument() };
-                booking.Xml.Load(file);
-                if (booking.Xml.DocumentElement.LocalName != pElement)
-                    continue;
-                booking.Text = booking.Xml.DocumentElement.OuterXml;
+                Booking booking = new Booking { File = file, Text = File.ReadAllText(file), Xml = new XmlDocument() };
+                using (XmlReader reader = XmlReader.Create(new StringReader(booking.Text)))
+                    if (reader.MoveToContent() != XmlNodeType.Element || reader.LocalName != pElement)
+                        continue;
+                try {
+                    booking.Xml.LoadXml(booking.Text);
+                    booking.Text = booking.Xml.DocumentElement.OuterXml;
+                } catch (XmlException) {
+                    // The channel's XML is not always well-formed: such a file is served as written, to
+                    // every hotel, and as its IDs can't be read it is never acknowledged.
+                    booking.Xml = new XmlDocument();
+                }
                 ret.Add(booking);
             }
             return ret;
