@@ -426,13 +426,13 @@ namespace WEB2APIBookingComReceive
                         SdlVenues.APIVenue aVenue = new SdlVenues.APIVenue();
 
                         xmlDoc = new XmlDocument();
-                        // A bare "&" in the feed would make LoadXml throw, so every "&" is escaped
-                        // first. An entity that is already escaped, such as "&amp;", becomes
-                        // "&amp;amp;" and reads back as the literal text "&amp;".
-                        xmlDoc.LoadXml(((string)node).Replace("&", "&amp;"));
 
                         try
                         {
+                            // A bare "&" in the feed would make LoadXml throw, so every "&" is escaped
+                            // first. An entity that is already escaped, such as "&amp;", becomes
+                            // "&amp;amp;" and reads back as the literal text "&amp;".
+                            xmlDoc.LoadXml(((string)node).Replace("&", "&amp;"));
                             int roomStayNodes = getNodes((string)node, "RoomStay").Count;
                             XmlNodeList resIDNodes = getNodes((string)node, "HotelReservationID");
                             string webRef = String.Empty;
@@ -1250,7 +1250,7 @@ namespace WEB2APIBookingComReceive
                                                     addUp.name = getSingleNode(nodeList[taxCount].OuterXml, "Text", ReturnType.InnerText, false);
 
                                                     string tempValue = getSingleNode(nodeList[taxCount], "Amount");
-                                                    string tempDecimal = nodeList[taxCount].Attributes["DecimalPlaces"].Value;
+                                                    string tempDecimal = getSingleNode(nodeList[taxCount], "DecimalPlaces");
                                                     decimal parse;
                                                     int it;
                                                     if (decimal.TryParse(tempValue, out parse))
@@ -1398,7 +1398,7 @@ namespace WEB2APIBookingComReceive
 
                 nodeString = xml.Substring(start, end - start) + "</reservation>";
                 xml = xml.Replace(nodeString, String.Empty);
-                xml = xml.Replace("</</", "</");
+                nodeString = nodeString.Replace("</</", "</");
                 nodeString = nodeString.Replace("<</", "</");   //Booking.com occasionally mess up the closing tags
                 pNodeList.Add(nodeString);//Add reservations to a list
             }
@@ -2092,12 +2092,13 @@ namespace WEB2APIBookingComReceive
                 message.BodyEncoding = System.Text.Encoding.UTF8;
                 message.IsBodyHtml = false;
 
-                SmtpClient client = new SmtpClient
+                using (message)
+                using (SmtpClient client = new SmtpClient
                 {
                     Host = SdlDB.APIHost,
                     Credentials = new NetworkCredential(SdlDB.APIUser, SdlDB.APIPass)
-                };
-                client.Send(message);
+                })
+                    client.Send(message);
             }
             catch (Exception ex) { SdlDB.APIWriteLog(pVenue.VenueID, ex, SdlDB.LogType.APIReceive); }
         }
@@ -2153,7 +2154,9 @@ namespace WEB2APIBookingComReceive
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(new SelectQuery("Win32_ComputerSystem"));
 
                 string workgroup = string.Empty;
-                foreach (var baseItem in searcher.Get())
+                using (searcher)
+                using (ManagementObjectCollection items = searcher.Get())
+                foreach (var baseItem in items)
                 {
                     ManagementObject mObj = (ManagementObject)baseItem;
                     workgroup = mObj["Workgroup"] as string;

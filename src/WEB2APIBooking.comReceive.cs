@@ -49,6 +49,7 @@ namespace WEB2APIBookingComReceive {
                 if (value != null) {
                     ret = Convert.ToDateTime(value);
                 }
+                lordaliaKey.Close();
             }
             return ret;
         }
@@ -61,6 +62,7 @@ namespace WEB2APIBookingComReceive {
             if (lordaliaKey == null) lordaliaKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Lordalia\CRS");
             if (lordaliaKey != null) {
                 lordaliaKey.SetValue("BookingComLastPoll" + venueID.ToString(), nextPoll);
+                lordaliaKey.Close();
             }
         }
 
@@ -263,11 +265,11 @@ namespace WEB2APIBookingComReceive {
                                                     lastName = newReservations[k].Contacts[0].LastName;
                                                     bookingRef = newReservations[k].WebResNumber;
                                                 }
-
-                                                // Removes the matched stored room, so only rooms
-                                                // that were dropped from the booking remain.
-                                                if(oldReservations != null) oldReservations.RemoveAll(existing => existing.Row_ReservationID == newReservations[k].Row_ReservationID);
                                             } else failed = true;
+
+                                            // Removes the matched stored room, saved or not, so only
+                                            // rooms that were dropped from the booking remain.
+                                            if(oldReservations != null) oldReservations.RemoveAll(existing => existing.Row_ReservationID == newReservations[k].Row_ReservationID);
                                         }
                                     }
 
@@ -283,6 +285,9 @@ namespace WEB2APIBookingComReceive {
                                                     oldRes.CancelAmendedDate = DateTime.Now;
                                                     oldRes.CancelUser = "Booking.Com";
                                                     oldRes.CancelReason = "Cancelled From Booking.Com";
+                                                    // As for a cancellation, the status stops saveRes
+                                                    // from charging the room again.
+                                                    oldRes.ReservationStatus = "cancelled";
                                                     if(!saveRes(oldRes, null, pVenues[i])) {
                                                         failed = true;
                                                     }

@@ -34,12 +34,26 @@ namespace WEB2APIBookingComReceive.Tests {
             Assert.Equal(900m + 1000m + 1000m + 3 * 300m, Charged(kept));
             Assert.Equal(5L, SdlDB.Scalar("SELECT COUNT(*) FROM SdTransactions WHERE ReversesID IS NOT NULL AND Row_ReservationID = " + kept.Row_ReservationID));
 
-            Assert.Equal(new object[] { "2", false, true, "Booking.Com", "Cancelled From Booking.Com", DateTime.Today, 0m },
-                new object[] { dropped.RoomReservationID, dropped.IsActive, dropped.CRS_MustBeCanceled, dropped.CancelUser, dropped.CancelReason, dropped.CancelAmendedDate.Date, Charged(dropped) });
+            Assert.Equal(new object[] { "2", false, true, "Booking.Com", "Cancelled From Booking.Com", DateTime.Today, 0m, "cancelled" },
+                new object[] { dropped.RoomReservationID, dropped.IsActive, dropped.CRS_MustBeCanceled, dropped.CancelUser, dropped.CancelReason, dropped.CancelAmendedDate.Date, Charged(dropped), dropped.ReservationStatus });
 
             Assert.Equal(new object[] { "3", 1002, kept.Row_ReservationID, "Smith", "Peter" },
                 new object[] { added.RoomReservationID, added.ProductID, added.CRS_GroupID, added.GroupName, added.Contacts.Last().FirstName });
             Assert.Equal(1L, SdlDB.Scalar("SELECT IsMasterRoom FROM SdReservations WHERE Row_ReservationID = " + kept.Row_ReservationID));
+        }
+
+        [Fact]
+        public void A_kept_room_that_cannot_be_saved_stays_as_it_was_and_the_modification_is_not_acknowledged() {
+            // Room 1 moves to the suite type, whose one suite room 2 still holds when room 1 is saved.
+            string xml = Example("modify-booking.xml");
+            decimal charged = Charged(SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353")[0]);
+            Drop("modify-booking.xml", xml.Remove(xml.IndexOf("123456701"), 9).Insert(xml.IndexOf("123456701"), "123456702"));
+
+            WEB2APIBookingComReceive.retreiveBookingComResers("modification");
+
+            SdlReservation kept = SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353")[0];
+            Assert.Equal(new object[] { "1", true, 1001, "new", charged }, new object[] { kept.RoomReservationID, kept.IsActive, kept.ProductID, kept.ReservationStatus, Charged(kept) });
+            Assert.True(Pending("modify-booking.xml"));
         }
 
         [Fact]

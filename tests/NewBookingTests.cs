@@ -23,5 +23,16 @@ namespace WEB2APIBookingComReceive.Tests {
             Assert.Equal(10L, SdlDB.Scalar("SELECT COUNT(*) FROM SdTransactions"));
             Assert.False(Pending("new-booking.xml"));
         }
+
+        [Fact]
+        public void A_booking_that_is_not_well_formed_does_not_stop_the_bookings_after_it() {
+            Drop("a.xml", "<HotelReservation><RoomStays></HotelReservation>");
+            Drop("new-booking.xml", Example("new-booking.xml"));
+
+            WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
+
+            Assert.Equal(2, SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353").Count);
+            Assert.Equal(new[] { true, false }, new[] { Pending("a.xml"), Pending("new-booking.xml") });
+        }
     }
 }

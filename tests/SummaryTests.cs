@@ -21,7 +21,8 @@ namespace WEB2APIBookingComReceive.Tests {
 
         [Fact]
         public void The_summary_returns_the_hotels_reservations() {
-            Drop("r1.xml", Reservation("801", "1234567", Room));
+            // The first one with a closing-tag slip, as the channel sometimes sends.
+            Drop("r1.xml", Reservation("801", "1234567", Room).Replace("</first_name>", "</</first_name>"));
             Drop("r2.xml", Reservation("802", "1234567", Room.Replace("123456701", "123456702")));
             Drop("r3.xml", Reservation("803", "7654321", Room));
             List<SdlReservation> reservations = null;
