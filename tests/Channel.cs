@@ -37,6 +37,11 @@ namespace WEB2APIBookingComReceive.Tests {
             return File.Exists(Path.Combine(Folder, pName));
         }
 
+        /// <summary>The stored rooms of the example booking, stubs/examples/new-booking.xml.</summary>
+        protected static List<SdlReservation> ExampleRooms() {
+            return SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353");
+        }
+
         private static readonly List<string> mMails = new List<string>();
 
         /// <summary>The mails that reached the tests' SMTP server (127.0.0.1:2526, as the tests' config says).</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using SPMS2CRS;
 using Xunit;
 
@@ -16,7 +17,7 @@ namespace WEB2APIBookingComReceive.Tests {
             Drop(pFile, Example(pFile));
             WEB2APIBookingComReceive.retreiveBookingComResers("modification");
             Assert.False(Pending(pFile));
-            return SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353");
+            return ExampleRooms();
         }
 
         private static decimal Charged(SdlReservation pRoom) {
@@ -46,12 +47,12 @@ namespace WEB2APIBookingComReceive.Tests {
         public void A_kept_room_that_cannot_be_saved_stays_as_it_was_and_the_modification_is_not_acknowledged() {
             // Room 1 moves to the suite type, whose one suite room 2 still holds when room 1 is saved.
             string xml = Example("modify-booking.xml");
-            decimal charged = Charged(SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353")[0]);
-            Drop("modify-booking.xml", xml.Remove(xml.IndexOf("123456701"), 9).Insert(xml.IndexOf("123456701"), "123456702"));
+            decimal charged = Charged(ExampleRooms()[0]);
+            Drop("modify-booking.xml", new Regex("123456701").Replace(xml, "123456702", 1));
 
             WEB2APIBookingComReceive.retreiveBookingComResers("modification");
 
-            SdlReservation kept = SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353")[0];
+            SdlReservation kept = ExampleRooms()[0];
             Assert.Equal(new object[] { "1", true, 1001, "new", charged }, new object[] { kept.RoomReservationID, kept.IsActive, kept.ProductID, kept.ReservationStatus, Charged(kept) });
             Assert.True(Pending("modify-booking.xml"));
         }

@@ -10,7 +10,7 @@ namespace WEB2APIBookingComReceive.Tests {
 
             WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
 
-            var rooms = SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353");
+            var rooms = ExampleRooms();
             Assert.Equal(2, rooms.Count);
             Assert.Equal(new[] { 1001, 1003 }, rooms.Select(r => r.ProductID));
             Assert.Equal(new[] { "Smith", "Smith" }, rooms.Select(r => r.Contacts[0].LastName));
@@ -31,7 +31,7 @@ namespace WEB2APIBookingComReceive.Tests {
 
             WEB2APIBookingComReceive.retreiveBookingComResers("confirmation");
 
-            Assert.Equal(2, SdlReservation.GetReservationsByWebResNum(101, SdlDB.ChannelID.BookingCom, "4105902353").Count);
+            Assert.Equal(2, ExampleRooms().Count);
             Assert.Equal(new[] { true, false }, new[] { Pending("a.xml"), Pending("new-booking.xml") });
         }
     }
