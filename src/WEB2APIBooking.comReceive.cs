@@ -21,8 +21,8 @@ namespace WEB2APIBookingComReceive {
         protected override void OnStart(string[] args) {
             SdlDB.APIWriteLog(-1, new Exception("Service Started (Booking.Com Receive)"), SdlDB.LogType.BookingComAPI);
 
-            // The timer is held only by a local, and nothing in the shown code stops it in OnStop.
-            // Each tick runs on a thread-pool thread.
+            // The timer is held only by a local, and OnStop does not stop it. Each tick runs on a
+            // thread-pool thread.
             System.Timers.Timer time = new System.Timers.Timer();
             time.Elapsed += new System.Timers.ElapsedEventHandler(Timer_Elapsed);
             // Polls every 30 seconds. A tick that arrives while a poll is still running is
@@ -117,7 +117,7 @@ namespace WEB2APIBookingComReceive {
                     // Collects booking references already saved in this pass. Later room rows with
                     // the same reference are then skipped, because one pass saves every room of
                     // the booking.
-                    List<string> cancelledPreNotifications = new List<string>();
+                    List<string> savedWebResNumbers = new List<string>();
 
                     if(newReservations != null && newReservations.Count > 0) {
                         List<string> notifiedOTA = new List<string>();
@@ -128,7 +128,7 @@ namespace WEB2APIBookingComReceive {
 
                             // Cancellations always run, even for a reference that was already
                             // saved. Any other row runs only for its first appearance.
-                            if(newReservations[j].ReservationStatus == null || newReservations[j].ReservationStatus.Contains("cancelled") || !cancelledPreNotifications.Contains(newReservations[j].WebResNumber)) {
+                            if(newReservations[j].ReservationStatus == null || newReservations[j].ReservationStatus.Contains("cancelled") || !savedWebResNumbers.Contains(newReservations[j].WebResNumber)) {
                                 if(newReservations[j].ReservationStatus != null && newReservations[j].ReservationStatus.Contains("cancelled")) {
                                     //Find all bookings against that ResNumber
                                     if(string.IsNullOrEmpty(newReservations[j].WebResNumber))
@@ -226,7 +226,7 @@ namespace WEB2APIBookingComReceive {
                                     string lastName = string.Empty;
                                     string bookingRef = string.Empty;
 
-                                    cancelledPreNotifications.Add(newReservations[j].WebResNumber);
+                                    savedWebResNumbers.Add(newReservations[j].WebResNumber);
 
                                     //Find all the bookings against that ResNumber
                                     List<SdlReservation> oldReservations = SdlReservation.GetReservationsByWebResNum(pVenues[i].VenueID, SdlDB.ChannelID.BookingCom, newReservations[j].WebResNumber, true);
