@@ -1006,7 +1006,7 @@ namespace WEB2APIBookingComReceive
                                                                 pRes.Remarks += Environment.NewLine + state;
                                                         }
                                                         else if (!String.IsNullOrEmpty(holdervalue))
-                                                            pRes.Remarks += Environment.NewLine + (holdervalue);
+                                                            pRes.Remarks += Environment.NewLine + holdervalue;
 
                                                         pRes.Remarks += getSingleNode(data, "PostalCode", ReturnType.InnerText, true);
                                                         #endregion
@@ -1097,12 +1097,10 @@ namespace WEB2APIBookingComReceive
                                             // matched to ResGuest entries. A guest whose full name
                                             // already appears among the contacts is not added a
                                             // second time.
-                                            List<string> stayProfiles = new List<string>();
                                             XmlNodeList profiles2 = getNodes(NODE, "ResGuestRPH");
                                             for (int profilenumber = 0; profilenumber < profiles2.Count; profilenumber++)
                                             {
                                                 string profilerph = getSingleNode(profiles2[profilenumber], "@RPH");
-                                                stayProfiles.Add(profilerph);
                                                 nodeList = getNodes((string)node, "ResGuest");
 
                                                 for (int guestCount = 0; guestCount < nodeList.Count; guestCount++)
@@ -1753,7 +1751,6 @@ namespace WEB2APIBookingComReceive
         private static SdlReservation.AddOn getAddon(XmlNode pNode, int pDays)
         {
             SdlReservation.AddOn addy = new SdlReservation.AddOn();
-            string NODE = ("<Service>" + pNode.InnerXml + "</Service>").Replace("\\", "");
 
             //Name
             string name = getSingleNode(pNode, "@ServiceInventoryCode");
@@ -1761,7 +1758,7 @@ namespace WEB2APIBookingComReceive
             {
                 // A known inventory code is turned into its description. An unknown code is kept
                 // as it is, because getServiceDescription returns its input.
-                addy.name = getServiceDescription((name)); //description
+                addy.name = getServiceDescription(name); //description
                 if (String.IsNullOrEmpty(addy.name))
                 {
                     if (!string.IsNullOrEmpty(name))
@@ -1912,8 +1909,6 @@ namespace WEB2APIBookingComReceive
         {
             if (string.IsNullOrEmpty(pType))
                 return 0;            //Not Applicable
-
-            pType.ToLower();
 
             int it = 0;
             // A numeric pricing type is returned as given. A text value is mapped
