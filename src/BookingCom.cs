@@ -1097,10 +1097,10 @@ namespace WEB2APIBookingComReceive
                                             // matched to ResGuest entries. A guest whose full name
                                             // already appears among the contacts is not added a
                                             // second time.
-                                            XmlNodeList profiles2 = getNodes(NODE, "ResGuestRPH");
-                                            for (int profilenumber = 0; profilenumber < profiles2.Count; profilenumber++)
+                                            XmlNodeList guestRPHNodes = getNodes(NODE, "ResGuestRPH");
+                                            for (int profilenumber = 0; profilenumber < guestRPHNodes.Count; profilenumber++)
                                             {
-                                                string profilerph = getSingleNode(profiles2[profilenumber], "@RPH");
+                                                string profilerph = getSingleNode(guestRPHNodes[profilenumber], "@RPH");
                                                 nodeList = getNodes((string)node, "ResGuest");
 
                                                 for (int guestCount = 0; guestCount < nodeList.Count; guestCount++)
@@ -1182,11 +1182,11 @@ namespace WEB2APIBookingComReceive
                                         #endregion
 
                                         #region Comments
-                                        XmlNode niNode = getNode((string)node, "ResGlobalInfo");
+                                        XmlNode globalInfoNode = getNode((string)node, "ResGlobalInfo");
 
-                                        if (niNode != null)
+                                        if (globalInfoNode != null)
                                         {
-                                            XmlNodeList commentNodes = getNodes(niNode.OuterXml, "Comment");
+                                            XmlNodeList commentNodes = getNodes(globalInfoNode.OuterXml, "Comment");
 
                                             if (commentNodes != null && commentNodes.Count > 0)
                                             {
@@ -1303,16 +1303,16 @@ namespace WEB2APIBookingComReceive
 
                                         // Flag names are appended to the remarks, one per line,
                                         // under a "flag :" header.
-                                        XmlNodeList flagIndex = getNodes((string)node, "flag");
+                                        XmlNodeList flagNodes = getNodes((string)node, "flag");
 
-                                        if (flagIndex != null && flagIndex.Count > 0)
+                                        if (flagNodes != null && flagNodes.Count > 0)
                                         {
                                             pRes.Remarks += "flag :\n";
 
-                                            for (int i = 0; i < flagIndex.Count; i++)
+                                            for (int i = 0; i < flagNodes.Count; i++)
                                             {
 
-                                                string flagName = getSingleNode(flagIndex[i], "@name");
+                                                string flagName = getSingleNode(flagNodes[i], "@name");
                                                 if (!string.IsNullOrEmpty(flagName))
                                                     pRes.Remarks += flagName + "\n";
                                             }
