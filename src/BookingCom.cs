@@ -421,7 +421,7 @@ namespace WEB2APIBookingComReceive
                     pVenues = SdlVenues.loadAPIVenues(where);
                     List<SdlRoomType.RoomInfo> roomInfos = SdlRoomType.GetRoomInfos(SdlReservation.SyncType.BOOKING_COM, -1, -1, true);
 
-                    foreach(var node in pNodeList)
+                    foreach(string node in pNodeList)
                     {
                         SdlVenues.APIVenue aVenue = new SdlVenues.APIVenue();
 
@@ -432,9 +432,9 @@ namespace WEB2APIBookingComReceive
                             // A bare "&" in the feed would make LoadXml throw, so every "&" is escaped
                             // first. An entity that is already escaped, such as "&amp;", becomes
                             // "&amp;amp;" and reads back as the literal text "&amp;".
-                            xmlDoc.LoadXml(((string)node).Replace("&", "&amp;"));
-                            int roomStayNodes = getNodes((string)node, "RoomStay").Count;
-                            XmlNodeList resIDNodes = getNodes((string)node, "HotelReservationID");
+                            xmlDoc.LoadXml(node.Replace("&", "&amp;"));
+                            int roomStayNodes = getNodes(node, "RoomStay").Count;
+                            XmlNodeList resIDNodes = getNodes(node, "HotelReservationID");
                             string webRef = String.Empty;
                             string hotelCode = String.Empty;
                             string confNumber = String.Empty;
@@ -878,7 +878,7 @@ namespace WEB2APIBookingComReceive
 
                                                 pRes.DepositTotal = 0;
 
-                                                rateNodes = getNodes((string)node, "DepositPayments");
+                                                rateNodes = getNodes(node, "DepositPayments");
 
                                                 if (rateNodes != null && rateNodes.Count > 0)
                                                 {
@@ -941,7 +941,7 @@ namespace WEB2APIBookingComReceive
 
                                             // Profiles are read only from ResGlobalInfo, so they
                                             // are shared by every room of the booking.
-                                            string profiles = getSingleNode((string)node, "ResGlobalInfo", ReturnType.InnerXML, false);
+                                            string profiles = getSingleNode(node, "ResGlobalInfo", ReturnType.InnerXML, false);
                                             nodeList = getNodes("<ResGlobalInfo>" + profiles + "</ResGlobalInfo>", "ProfileInfo");
 
                                             for (int profNO = 0; profNO < nodeList.Count; profNO++)
@@ -1101,7 +1101,7 @@ namespace WEB2APIBookingComReceive
                                             for (int profilenumber = 0; profilenumber < guestRPHNodes.Count; profilenumber++)
                                             {
                                                 string profilerph = getSingleNode(guestRPHNodes[profilenumber], "@RPH");
-                                                nodeList = getNodes((string)node, "ResGuest");
+                                                nodeList = getNodes(node, "ResGuest");
 
                                                 for (int guestCount = 0; guestCount < nodeList.Count; guestCount++)
                                                 {
@@ -1182,7 +1182,7 @@ namespace WEB2APIBookingComReceive
                                         #endregion
 
                                         #region Comments
-                                        XmlNode globalInfoNode = getNode((string)node, "ResGlobalInfo");
+                                        XmlNode globalInfoNode = getNode(node, "ResGlobalInfo");
 
                                         if (globalInfoNode != null)
                                         {
@@ -1207,7 +1207,7 @@ namespace WEB2APIBookingComReceive
                                             if (pRes.AddOns == null)
                                                 pRes.AddOns = new List<SdlReservation.AddOn>();
 
-                                            nodeList = getNodes((string)node, "Service");
+                                            nodeList = getNodes(node, "Service");
 
                                             for (int i = 0; i < nodeList.Count; i++)
                                             {
@@ -1236,7 +1236,7 @@ namespace WEB2APIBookingComReceive
                                             }
 
                                             //Grab taxes
-                                            nodeList = getNodes((string)node, "Tax");
+                                            nodeList = getNodes(node, "Tax");
                                             for (int taxCount = 0; taxCount < nodeList.Count; taxCount++)
                                             {
                                                 // Tax code 14 is skipped so it is not added a second
@@ -1303,7 +1303,7 @@ namespace WEB2APIBookingComReceive
 
                                         // Flag names are appended to the remarks, one per line,
                                         // under a "flag :" header.
-                                        XmlNodeList flagNodes = getNodes((string)node, "flag");
+                                        XmlNodeList flagNodes = getNodes(node, "flag");
 
                                         if (flagNodes != null && flagNodes.Count > 0)
                                         {
