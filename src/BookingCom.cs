@@ -817,7 +817,7 @@ namespace WEB2APIBookingComReceive
 
                                                     for (int i = 0; i < pRes.RateDetails.Count; i++)
                                                     {
-                                                        rateInfo pRate = (rateInfo)pRes.RateDetails[i];
+                                                        rateInfo pRate = pRes.RateDetails[i];
 
                                                         SdhRate.getExtraProductAmounts(values, ref pRes, ref pRate);
 
